@@ -253,6 +253,36 @@ namespace Evrerel.Api.Controllers
         }
 
         /// <summary>
+        /// Adds the user to each of the groups that it is not yet in.
+        /// </summary>
+        private async Task<IActionResult> AddGroupBatch4User(string userId, List<string> groupIds)
+        {
+            if (string.IsNullOrWhiteSpace(userId))
+            {
+                return BadRequest(ApiResult.ParameterError(_translate.Translate("error.msg.UserIdCannotEmpty")));
+            }
+            if (groupIds == null || groupIds.Count == 0)
+            {
+                return BadRequest(ApiResult.ParameterError(_translate.Translate("error.msg.GroupIdCannotEmpty")));
+            }
+            var groups = await _db.SystemGroupUsers.Where(f => f.SystemUserId == userId).Select(s => s.SystemGroupId).ToListAsync();
+            foreach (var groupId in groupIds.Distinct().Except(groups))
+            {
+                _db.SystemGroupUsers.Add(new SystemGroupUser
+                {
+                    SystemUserId = userId,
+                    SystemGroupId = groupId,
+                    CreateTime = DateTimeOffset.Now,
+                    CreateUser = User.GetUserId()
+                });
+            }
+            await _db.SaveChangesAsync();
+            // Group membership decides the user's menus, as on delete.
+            _menuService.ResetCache();
+            return Json(ApiResult.Ok());
+        }
+
+        /// <summary>
         /// Grants or revokes single operation rights held directly by a user; deletion takes the
         /// ids of UserOpPermission rows.
         /// </summary>
@@ -270,9 +300,9 @@ namespace Evrerel.Api.Controllers
                 {
                     if (operation == "add" && Permission.CanAdd)
                     {
-                        // The posted model is not passed on; the helper takes no arguments, so the
-                        // request body has to be read there.
-                        return await AddUserUserPermission();
+                        // The posted model is passed on: its userId and menuIds keys are read from
+                        // the same body.
+                        return await AddUserUserPermission(model);
                     }
                     else if (operation == "add")
                     {

@@ -11,25 +11,13 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
-using Evrerel.Extension.Attributes;
-using Evrerel.ImportExport.Core;
-using Evrerel.ImportExport.FileConverter;
-using Evrerel.ImportExport.FileConverter.Excel;
-using Evrerel.Models.API.Cloud;
 using Evrerel.Permissions;
 using Evrerel;
 using Evrerel.EF.Core.Stores;
-using Evrerel.Models.API.Extension;
 using Evrerel.Services.Cloud;
 using Evrerel.Translation;
 using Evrerel.VxeGrid;
-using Evrerel.VxeGrid.Models;
-using Evrerel.AspNetCore.VxeGrid;
-using Evrerel.Api.Base;
-using Evrerel.Models.OA.Core;
 using Evrerel.Store.System;
-using static Evrerel.Constants.TranslationConstants;
-using Evrerel.OA;
 
 namespace Evrerel.Api.Controllers;
 

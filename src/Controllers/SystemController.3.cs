@@ -37,7 +37,7 @@ public partial class SystemController : BaseController
         {
             try
             {
-                var result = await CustomParameterQuery(model).ToVxeApiResultAsync(model);
+                var result = await ParameterQuery(model).ToVxeApiResultAsync(model);
                 return Json(result);
             }
             catch (System.Exception e)
@@ -259,7 +259,7 @@ public partial class SystemController : BaseController
             {
                 // Export runs the same query as the list, so filters and sorting match what the
                 // grid shows.
-                var (fileName, contentType, bytes) = _file.Export(model, CustomParameterQuery, Translate, null);
+                var (fileName, contentType, bytes) = _file.Export(model, ParameterQuery, Translate, null);
                 return File(bytes, contentType, fileName);
             }
             else

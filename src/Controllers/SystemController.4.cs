@@ -6,8 +6,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Evrerel.Api.Services;
 using Evrerel.EF.Core.Stores;
-using Evrerel.Extension;
-using Evrerel.ImportExport.FileConverter;
 using Evrerel.Menu;
 using Evrerel.Store.System;
 using Evrerel.Translation;

@@ -1,17 +1,12 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using Evrerel.Api.Base;
-using Evrerel.Api.Base.Models;
-using Evrerel.Models.API.Response;
-using Evrerel.Models.Core.Models;
 using Evrerel.Services.Cloud;
 using Evrerel;
 using Evrerel.Interfaces;
 using Evrerel.Models;
 using Evrerel.EF.Core.Stores;
 using Evrerel.Models.Core;
-using Evrerel.Models.System;
 using Evrerel.Permissions;
 using System.Linq.Dynamic.Core;
 using System.Text.Json;
@@ -204,6 +199,48 @@ namespace Evrerel.Api.Controllers
             }
 
             return Forbid();
+        }
+
+        private (LeftMenu menu, SystemGroupPermission perm) CreateUserGroupPermission(Func<string, SystemGroupPermission> factory, string menuId)
+            => CreateMenuPermission(factory, menuId);
+
+        private (LeftMenu menu, UserOpPermission perm) CreateUserOpPermission(Func<string, UserOpPermission> factory, string menuId)
+            => CreateMenuPermission(factory, menuId);
+
+        /// <summary>
+        /// Reads the menu and makes its permission with the factory, stamped as
+        /// EnsureRolePermissionTask does: a leaf gets every right, any other menu access only.
+        /// </summary>
+        private (LeftMenu menu, T perm) CreateMenuPermission<T>(Func<string, T> factory, string menuId) where T : MenuPermission
+        {
+            var menu = _db.Menus.FirstOrDefault(f => f.Id == menuId) ?? throw new Exception(_translate.TranslateFormat("error.msg.N_IsNotExists", "Menu"));
+            var perm = factory(menuId);
+            perm.Id = Guid.CreateVersion7().ToString().ToUpper();
+            perm.SystemCatalogId = _preference.SystemCatalogId;
+            perm.CreateTime = DateTimeOffset.Now;
+            perm.CreateUser = User.GetUserId();
+            perm.PageCode = menu.Code;
+            perm.Permission = menu.IsLeaf ? OperationPermission.AllPermission : OperationPermission.AccessPermission;
+            return (menu, perm);
+        }
+
+        /// <summary>
+        /// Every ancestor of the given menus, up to the root.
+        /// </summary>
+        private List<LeftMenu> GetParentMenus(List<string> menuIds)
+        {
+            var menus = _db.Menus.AsNoTracking().ToDictionary(m => m.Id);
+            var parents = new List<LeftMenu>();
+            foreach (var id in menuIds)
+            {
+                var parentId = menus.GetValueOrDefault(id)?.ParentMenuId;
+                while (parentId != null && menus.TryGetValue(parentId, out var parent))
+                {
+                    parents.Add(parent);
+                    parentId = parent.ParentMenuId;
+                }
+            }
+            return parents;
         }
     }
 }

@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Evrerel;
-using Evrerel.OA;
 using Evrerel.Store.System;
 
 namespace Evrerel.Api.Controllers
@@ -269,79 +268,6 @@ namespace Evrerel.Api.Controllers
             catch (Exception err)
             {
                 return Json(ApiResult.Error(err.GetBaseException().Message));
-            }
-            return Json(ApiResult.Ok());
-        }
-
-        /// <summary>
-        /// 删除用户组关系
-        /// </summary>
-        [HttpPost]
-        public async Task<IActionResult> EditGroupUser([FromBody] EditableRequestModel<SystemGroupUser> model)
-        {
-            var param = model.Data;
-            var operation = model.Operation;
-            var operationIds = model.Ids;
-            try
-            {
-                if (operation != "del" && param == null)
-                {
-                    return Json(ApiResult.Ok());
-                }
-                switch (operation)
-                {
-                    case "del":
-                        if (Permission.CanDelete)
-                        {
-                            // Delete with neither a body nor an Ids string returns Ok and removes
-                            // nothing.
-                            if (param != null || !string.IsNullOrEmpty(operationIds))
-                            {
-                                // 指定ID列表
-                                if (model.TryGetIdList(out var ids) && ids.Count > 0)
-                                {
-                                    using var tran = _db.Database.BeginTransaction();
-                                    try
-                                    {
-                                        foreach (var id in ids)
-                                        {
-                                            // Ids that match no membership are skipped, and the
-                                            // request still reports success.
-                                            var dbValue = _db.SystemGroupUsers.FirstOrDefault(f => f.Id == id);
-                                            if (dbValue != null)
-                                            {
-                                                _db.Remove(dbValue);
-                                            }
-
-                                        }
-                                        // One save for the whole list, so the listed group
-                                        // memberships are removed together or none are.
-                                        await _db.SaveChangesAsync();
-                                        tran.Commit();
-                                    }
-                                    catch (Exception err)
-                                    {
-                                        _logger.LogError("System/EditGroupUser/Del error {err}", err);
-                                        tran.Rollback();
-                                        return BadRequest(ApiResult.Error(err.GetBaseException().Message));
-                                    }
-                                }
-                            }
-                        }
-                        else
-                        {
-                            return Forbid();
-                        }
-                        break;
-                    default:
-                        return BadRequest(ApiResult.NotSupportOperation(_translate.Translate("NotSupportedOperation")));
-                }
-            }
-            catch (Exception err)
-            {
-                // Errors outside the transaction block come back as BadRequest with the innermost
-                // exception message.
-                return BadRequest(ApiResult.Error(err.GetBaseException().Message));
             }
             return Json(ApiResult.Ok());
         }

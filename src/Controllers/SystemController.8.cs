@@ -1,18 +1,13 @@
 using System.Linq.Dynamic.Core;
-using Evrerel.Extension;
 using Microsoft.EntityFrameworkCore;
 using Evrerel.ImportExport;
-using Evrerel.Api.Exceptions;
 using Evrerel.Api.Models;
 using Evrerel.EF.Core.Stores;
-using Menu = Evrerel.Menu.Config.Menu;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 
 namespace Evrerel.Api.Controllers
 {
-    [ApiController, Authorize]
-    [Route("api/[controller]/[action]")]
     public partial class SystemController : BaseController
     {
       
@@ -163,7 +158,7 @@ namespace Evrerel.Api.Controllers
                                                         await _db.SaveChangesAsync();
 
                                                         var menu = await _db.Menus.Where(f => f.Id == delObj.LeftMenuId).FirstOrDefaultAsync();
-                                                        await sm(menu.Id, menu.ParentMenuId, delObj.SystemGroupId);
+                                                        await ClearGroupParentOpAssigned(menu.Id, menu.ParentMenuId, delObj.SystemGroupId);
                                                     }
                                                 }
 
@@ -203,7 +198,38 @@ namespace Evrerel.Api.Controllers
                 return Json(ApiResult.Error(err.GetBaseException().Message));
             }
         }
-        
+
+        /// <summary>
+        /// Grants the menu, and the ancestors each group lacks, to every group in one transaction.
+        /// </summary>
+        private async Task<IActionResult> AddGroup4MenuBatch(string menuId, List<string> groupIds)
+        {
+            if (string.IsNullOrWhiteSpace(menuId))
+            {
+                return BadRequest(ApiResult.ParameterError(_translate.Translate("error.msg.MenuIdCanNotBeNull")));
+            }
+            if (groupIds == null || groupIds.Count == 0)
+            {
+                return BadRequest(ApiResult.ParameterError(_translate.Translate("error.msg.GroupIdCannotEmpty")));
+            }
+            await using var trans = await _db.Database.BeginTransactionAsync();
+            try
+            {
+                foreach (var groupId in groupIds)
+                {
+                    await EnsureRolePermissionTask(menuId, groupId);
+                }
+                await trans.CommitAsync();
+                _menuService.ResetCache();
+            }
+            catch (Exception ex)
+            {
+                await trans.RollbackAsync();
+                return BadRequest(ApiResult.Error(ex.GetBaseException().Message));
+            }
+            return Json(ApiResult.Ok());
+        }
+
         public async Task<IActionResult> EditMenuUser(EditableRequestModel<Api.Models.MenuUserEditModel> model)
         {
             try
@@ -249,7 +275,7 @@ namespace Evrerel.Api.Controllers
 
                                                         //同步菜单权限
                                                         var menu = await _db.Menus.Where(f => f.Id == delObj.LeftMenuId).FirstOrDefaultAsync();
-                                                        await sm(menu.Id, menu.ParentMenuId, menu.Id);
+                                                        await ClearParentAssigned(menu.Id, menu.ParentMenuId, userId);
                                                     }
                                                 }
 

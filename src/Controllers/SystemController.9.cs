@@ -1,4 +1,3 @@
-using Ganss.Xss;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
@@ -7,31 +6,12 @@ using Microsoft.AspNetCore.Mvc.Controllers;
 using Microsoft.AspNetCore.Mvc.ViewFeatures;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using MimeKit;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Evrerel.ImportExport.Importers;
 using Evrerel.Menu;
 using Evrerel.Models.API;
-using Evrerel.Models.API.Chats;
-using Evrerel.Models.API.Emails;
-using Evrerel.Models.API.Files;
-using Evrerel.Models.API.Options;
-using Evrerel.Models.API.Spider;
-using Evrerel.Models.API.Tools;
-using Evrerel.Models.DTO;
-using Evrerel.Models.DTO.Options;
-using Evrerel.Models.OA;
-using Evrerel.Models.OA.Requests;
-using Evrerel.Models.OA.Responses;
-using Evrerel.Models.OA.Spider;
-using Evrerel.Models.Spider;
 using Evrerel.Services;
-using Evrerel.Services.Email.Sync;
-using Evrerel.Spider;
 using Evrerel.Store;
-using Evrerel.Workflow;
-using Yitter.IdGenerator;
 using ClaimTypes = System.Security.Claims.ClaimTypes;
 
 namespace Evrerel.Api.Controllers;
@@ -39,9 +19,6 @@ namespace Evrerel.Api.Controllers;
 /// <summary>
 /// 系统管理 API
 /// </summary>
-[ApiController]
-[Authorize]
-[Route("api/[controller]/[action]")]
 public partial class SystemController : BaseController
 {
     #region Menu
@@ -96,7 +73,7 @@ public partial class SystemController : BaseController
                                                 var userId = res.UserId;
                                                 this._db.Remove(res);
                                                 // Saving per row inside the open transaction lets
-                                                // clearMenu see the removal while the rollback still
+                                                // ClearParentAssigned see the removal while the rollback still
                                                 // covers every row.
                                                 await this._db.SaveChangesAsync();
 
@@ -107,7 +84,7 @@ public partial class SystemController : BaseController
                                                     // Runs inside the same transaction, so a failure
                                                     // here undoes every permission already removed in
                                                     // this request.
-                                                    await clearMenu(menu.Id, menu.ParentMenuId, userId);
+                                                    await ClearParentAssigned(menu.Id, menu.ParentMenuId, userId);
                                                 }
                                             }
                                         }

@@ -13,7 +13,6 @@ using Evrerel.ImportExport;
 using Evrerel.Interfaces;
 using Evrerel.Menu;
 using Evrerel.Models;
-using Evrerel.Models.System;
 using Evrerel.Services.Cloud;
 using Evrerel.Store.System;
 using Evrerel.Translation;
@@ -273,6 +272,25 @@ public partial class SystemController : BaseController
             _logger.LogError("ExportMultiLanguage error: {err}", ex);
             return BadRequest(ApiResult.Error(ex.GetBaseException().Message));
         }
+    }
+
+    /// <summary>
+    /// Builds the untracked, filtered and sorted query of translations used by the export.
+    /// </summary>
+    private IQueryable MultiLanguageQuery(VxeQuery model)
+    {
+        var data = _db.MultiLanguages.AsNoTracking().Select(s => s);
+        if (!string.IsNullOrWhiteSpace(model.Filters))
+        {
+            data = data.Where(JsonSerializer.Deserialize<VxeFilter>(model.Filters));
+        }
+        // With no sort given, results are ordered by Language and then by Code.
+        var sortstring = string.IsNullOrWhiteSpace(model.Sorts) ? "Language, Code" : model.Sorts;
+        if (!IsPropertySort(typeof(MultiLanguage), sortstring))
+        {
+            throw new ArgumentException("Invalid sort expression", nameof(model));
+        }
+        return data.OrderBy(sortstring);
     }
 
     #endregion
