@@ -207,27 +207,18 @@ public partial class SystemController : BaseController
         }
         var oldPermission = await _db.SystemGroupPermissions.FirstOrDefaultAsync(f => f.LeftMenuId == menu.Id && f.SystemGroupId == groupId);
 
-        if (string.IsNullOrEmpty(menu.ParentMenuId))
-        {
-            return;
-        }
-        var parentMenu = await _db.Menus.FirstOrDefaultAsync(f => f.Id == menu.ParentMenuId);
-        if (parentMenu == null)
-        {
-            return;
-        }
-        //if there is parent menus ,add to db ,then iterate 
+        //if the parent menu is not granted yet, add it to db, then go on up to the root
         if (oldPermission == null)
         {
             var newPermission = new SystemGroupPermission()
             {
-                LeftMenuId = menu.ParentMenuId,
+                LeftMenuId = menu.Id,
                 SystemGroupId = groupId,
             };
             _db.SystemGroupPermissions.Add(newPermission);
             await _db.SaveChangesAsync();
         }
-        await AddParentPermissionForSystemGroup(parentMenuId, parentMenu.ParentMenuId, groupId);
+        await AddParentPermissionForSystemGroup(parentMenuId, menu.ParentMenuId, groupId);
     }
 
     /// <summary>
@@ -280,27 +271,18 @@ public partial class SystemController : BaseController
         }
         var oldPermission = await _db.UserOpPermissions.FirstOrDefaultAsync(f => f.LeftMenuId == menu.Id && f.UserId == userId);
 
-        if (string.IsNullOrEmpty(menu.ParentMenuId))
-        {
-            return;
-        }
-        var parentMenu = await _db.Menus.FirstOrDefaultAsync(f => f.Id == menu.ParentMenuId);
-        if (parentMenu == null)
-        {
-            return;
-        }
-        //if there is parent menus ,add to db ,then iterate 
+        //if the parent menu is not granted yet, add it to db, then go on up to the root
         if (oldPermission == null)
         {
             var newPermission = new UserOpPermission()
             {
-                LeftMenuId = menu.ParentMenuId,
+                LeftMenuId = menu.Id,
                 UserId = userId,
             };
             _db.UserOpPermissions.Add(newPermission);
             await _db.SaveChangesAsync();
         }
-        await AddParentPermissionForUser(parentMenuId, parentMenu.ParentMenuId, userId);
+        await AddParentPermissionForUser(parentMenuId, menu.ParentMenuId, userId);
     }
     /// <summary>
     /// 角色菜单树列表
