@@ -132,6 +132,19 @@ public class MenuTests(ApiFixture api) : IClassFixture<ApiFixture>
     }
 
     [Fact]
+    public async Task Revoking_a_parent_and_its_child_in_one_request_removes_both()
+    {
+        SeedTree("h");
+        await api.Post("AddUserMenu", new { groupId = "gh", menuIds = new[] { "hL1" } });
+        string Id(string menu) => api.Use(db => db.SystemGroupPermissions.Single(f => f.SystemGroupId == "gh" && f.LeftMenuId == menu).Id);
+
+        var reply = await api.Post("EditMenuGroup", new { operation = "del", ids = $"{Id("hR")},{Id("hL1")}" });
+
+        Assert.Equal(HttpStatusCode.OK, reply.Status);
+        Assert.Empty(GroupMenus("gh"));
+    }
+
+    [Fact]
     public async Task Revoking_a_users_grant_takes_effect_at_once()
     {
         api.Seed(new LeftMenu { Id = "gP", Code = "Parameter", IsLeaf = true });

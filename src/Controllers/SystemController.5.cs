@@ -46,7 +46,10 @@ public partial class SystemController : BaseController
         }
         var oldPermission = await _db.UserOpPermissions.FirstOrDefaultAsync(f => f.LeftMenuId == menu.Id && f.UserId == userId);
 
-        _db.Remove(oldPermission);
+        if (oldPermission != null)
+        {
+            _db.Remove(oldPermission);
+        }
         await _db.SaveChangesAsync();
         if (!string.IsNullOrEmpty(menu.ParentMenuId))
         {
@@ -120,7 +123,10 @@ public partial class SystemController : BaseController
         var oldPermission = await _db.SystemGroupPermissions
             .FirstOrDefaultAsync(f => f.LeftMenuId == menu.Id && f.SystemGroupId == groupId);
 
-        _db.Remove(oldPermission);
+        if (oldPermission != null)
+        {
+            _db.Remove(oldPermission);
+        }
         await _db.SaveChangesAsync();
         if (!string.IsNullOrEmpty(menu.ParentMenuId))
         {
