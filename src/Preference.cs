@@ -5,7 +5,7 @@ namespace Evrerel.Api
 {
     /// <summary>
     /// The current request's system catalog and language: the language from the request's
-    /// Accept-Language header, both defaulting to the "Preference" configuration section.
+    /// Accept-Language header ("en-*" read as "en"), both defaulting to the "Preference" configuration section.
     /// </summary>
     public class Preference(IHttpContextAccessor accessor, IConfiguration configuration)
     {
@@ -17,6 +17,7 @@ namespace Evrerel.Api
             {
                 string header = accessor.HttpContext?.Request.Headers.AcceptLanguage;
                 var language = header?.Split(',', ';')[0].Trim();
+                if (language?.StartsWith("en", StringComparison.OrdinalIgnoreCase) == true) language = "en";
                 return string.IsNullOrEmpty(language) ? configuration["Preference:Language"] : language;
             }
         }

@@ -67,3 +67,19 @@ public class TranslationTests(ApiFixture api) : IClassFixture<ApiFixture>
         Assert.Equal(HttpStatusCode.Forbidden, (await api.Post("ExportMultiLanguage", new { }, user: "nobody", roles: null)).Status);
     }
 }
+
+/// <summary>
+/// On a database of its own: the English rows it uploads would change what the upload test above reads.
+/// </summary>
+public class EnglishTranslationTests(ApiFixture api) : IClassFixture<ApiFixture>
+{
+    [Fact]
+    public async Task English_texts_uploaded_as_en_US_are_read_by_a_browsers_en_US_request()
+    {
+        await api.Post("UploadMultiLanguage", new { data = new { lang = "en-US", message = new Dictionary<string, string> { ["MultiLanguage.Code"] = "Key" } } });
+
+        var export = await api.Post("ExportMultiLanguage", new { }, language: "en-US,en;q=0.9");
+
+        Assert.StartsWith("MultiLanguage.Language,Key,", export.Text);
+    }
+}
