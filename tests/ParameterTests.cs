@@ -27,6 +27,20 @@ public class ParameterTests(ApiFixture api) : IClassFixture<ApiFixture>
     }
 
     [Fact]
+    public async Task Parameter_list_sorts_on_its_time_columns()
+    {
+        var older = Parameter("p6", "time.old", "time", 1);
+        older.CreateTime = DateTimeOffset.Now.AddDays(-1);
+        var newer = Parameter("p7", "time.new", "time", 2);
+        newer.CreateTime = DateTimeOffset.Now;
+        api.Seed(older, newer);
+
+        var page = await api.Post("GetParameterList", new { filters = """[{"field":"ParameterType","operator":"eq","value":"time"}]""", sorts = "CreateTimeLocal desc" });
+
+        Assert.Equal(new[] { "time.new", "time.old" }, page.Rows.Select(r => r.GetProperty("code").GetString()));
+    }
+
+    [Fact]
     public async Task Parameters_are_added_edited_and_deleted_with_their_user_habits()
     {
         var add = await api.Post("EditParameter", new { operation = "add", data = new { id = "p10", code = "smtp", name = "SMTP", parameterType = "mail", systemCatalogId = "elsewhere" } });

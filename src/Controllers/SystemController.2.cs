@@ -33,7 +33,7 @@ public partial class SystemController : BaseController
             {
                 s.Id,
                 s.Code,
-                s.CreateTimeLocal,
+                CreateTimeLocal = s.CreateTime,
                 s.CreateUser,
                 s.DefaultValue,
                 s.Enabled,
@@ -43,7 +43,7 @@ public partial class SystemController : BaseController
                 s.ParameterType,
                 ParameterTypeName = pt == null ? "" : pt.Description,
                 s.SystemCatalogId,
-                s.UpdateTimeLocal,
+                UpdateTimeLocal = s.UpdateTime,
                 s.UpdateUser,
                 s.Value,
                 s.RowVersion
