@@ -14,6 +14,8 @@ public class MenuTests(ApiFixture api) : IClassFixture<ApiFixture>
 
     private string[] GroupMenus(string group) => api.Use(db => db.SystemGroupPermissions.Where(f => f.SystemGroupId == group).Select(s => s.LeftMenuId).Order().ToArray());
 
+    private string GroupGrantId(string group, string menu) => api.Use(db => db.SystemGroupPermissions.Single(f => f.SystemGroupId == group && f.LeftMenuId == menu).Id);
+
     private string[] UserMenus(string user) => api.Use(db => db.UserOpPermissions.Where(f => f.UserId == user).Select(s => s.LeftMenuId).Order().ToArray());
 
     private static JsonElement Node(JsonElement nodes, string key, string id)
@@ -111,11 +113,10 @@ public class MenuTests(ApiFixture api) : IClassFixture<ApiFixture>
     {
         SeedTree("f");
         await api.Post("AddUserMenu", new { groupId = "gf", menuIds = new[] { "fL1", "fL2" } });
-        string Id(string menu) => api.Use(db => db.SystemGroupPermissions.Single(f => f.SystemGroupId == "gf" && f.LeftMenuId == menu).Id);
 
-        await api.Post("EditMenuGroup", new { operation = "del", ids = Id("fL1") });
+        await api.Post("EditMenuGroup", new { operation = "del", ids = GroupGrantId("gf", "fL1") });
         Assert.Equal(new[] { "fC", "fL2", "fR" }, GroupMenus("gf"));
-        await api.Post("EditMenuGroup", new { operation = "del", ids = Id("fL2") });
+        await api.Post("EditMenuGroup", new { operation = "del", ids = GroupGrantId("gf", "fL2") });
         Assert.Empty(GroupMenus("gf"));
 
         foreach (var action in new[] { "EditMenuUser", "EditMenu" })
@@ -127,7 +128,7 @@ public class MenuTests(ApiFixture api) : IClassFixture<ApiFixture>
         }
 
         await api.Post("AddUserMenu", new { groupId = "gf", menuIds = new[] { "fL1" } });
-        await api.Post("EditGroupPermission", new { operation = "del", ids = Id("fL1") });
+        await api.Post("EditGroupPermission", new { operation = "del", ids = GroupGrantId("gf", "fL1") });
         Assert.Equal(new[] { "fC", "fR" }, GroupMenus("gf"));
     }
 
@@ -136,9 +137,8 @@ public class MenuTests(ApiFixture api) : IClassFixture<ApiFixture>
     {
         SeedTree("h");
         await api.Post("AddUserMenu", new { groupId = "gh", menuIds = new[] { "hL1" } });
-        string Id(string menu) => api.Use(db => db.SystemGroupPermissions.Single(f => f.SystemGroupId == "gh" && f.LeftMenuId == menu).Id);
 
-        var reply = await api.Post("EditMenuGroup", new { operation = "del", ids = $"{Id("hR")},{Id("hL1")}" });
+        var reply = await api.Post("EditMenuGroup", new { operation = "del", ids = $"{GroupGrantId("gh", "hR")},{GroupGrantId("gh", "hL1")}" });
 
         Assert.Equal(HttpStatusCode.OK, reply.Status);
         Assert.Empty(GroupMenus("gh"));
