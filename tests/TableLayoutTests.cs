@@ -8,6 +8,8 @@ public class TableLayoutTests(ApiFixture api) : IClassFixture<ApiFixture>
     [Fact]
     public async Task Data_dictionary_holds_every_table_with_keys_and_unique_groups()
     {
+        api.Seed(new UserOpPermission { Id = "r1", UserId = "reader", PageCode = "TableLayout", Permission = OperationPermission.AccessPermission });
+        Assert.Equal(HttpStatusCode.Forbidden, (await api.Post("GenerateTableLayout", user: "reader", roles: null)).Status);
         Assert.Equal(HttpStatusCode.OK, (await api.Post("GenerateTableLayout")).Status);
 
         var tables = api.Use(db => db.Model.GetEntityTypes().Select(e => e.GetTableName()).Order().ToList());

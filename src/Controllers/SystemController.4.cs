@@ -206,6 +206,11 @@ public partial class SystemController : BaseController
     [Permission(ActionName = "TableLayout")]
     public async Task<IActionResult> GenerateTableLayout()
     {
+        // Generating adds new layouts and rewrites existing ones, so it takes both rights.
+        if (!Permission.CanAdd || !Permission.CanEdit)
+        {
+            return Forbid();
+        }
         var systemId = _preference.SystemCatalogId;
         var userId = User.GetUserId();
         try
