@@ -61,5 +61,7 @@ public class PermissionTests(ApiFixture api) : IClassFixture<ApiFixture>
 
         // Users without a menu (IsValidOrdering): refused text answers the rows all the same.
         Assert.Equal(2, (await api.Post("GetUsersByMenuId", new { menuId = "none", sorts = "Name,," })).Total);
+        users = await api.Post("GetUsersByMenuId", new { menuId = "none", sorts = "email desc" });
+        Assert.Equal(new[] { "sb", "sa" }, users.Rows.Select(r => r.GetProperty("id").GetString()));
     }
 }

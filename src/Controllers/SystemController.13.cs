@@ -64,9 +64,9 @@ namespace Evrerel.Api.Controllers
             {
                 try
                 {
-                    // Rows are deduplicated by Id and ordered by Name in memory after the query
-                    // runs.
-                    var tableData = query.ToList().DistinctBy(d => d.Id).OrderBy(o => o.Name)
+                    // Rows are deduplicated by Id in memory after the query runs, keeping its
+                    // order.
+                    var tableData = query.ToList().DistinctBy(d => d.Id)
                        .ToVxeApiResult();
                     return Json(tableData);
                 }
