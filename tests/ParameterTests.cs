@@ -54,6 +54,11 @@ public class ParameterTests(ApiFixture api) : IClassFixture<ApiFixture>
         Assert.Equal(HttpStatusCode.OK, (await api.Post("EditParameter", new { operation = "del", ids = "p10" })).Status);
         Assert.Equal((0, 0), api.Use(db => (db.SystemParameters.Count(f => f.Id == "p10"), db.UserHabits.Count(f => f.Id == "h1"))));
 
+        // An empty Ids leaves the id to Data.
+        await api.Post("EditParameter", new { operation = "add", data = new { id = "p11", code = "pop", name = "POP", parameterType = "mail" } });
+        await api.Post("EditParameter", new { operation = "del", ids = "", data = new { id = "p11" } });
+        Assert.Null(api.Use(db => db.SystemParameters.Find("p11")));
+
         var empty = await api.Post("EditParameter", new { operation = "add", data = new { code = "x", name = "x" } });
         Assert.Equal(HttpStatusCode.BadRequest, empty.Status);
     }

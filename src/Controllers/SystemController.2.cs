@@ -211,10 +211,10 @@ public partial class SystemController : BaseController
                         if (param != null || !string.IsNullOrEmpty(rowid))
                         {
                             List<string> delIds = new List<string>();
-                            if (rowid != null)
+                            if (!string.IsNullOrEmpty(rowid))
                             {
                                 // Ids are a comma-separated list; when both Ids and Data are
-                                // given, Ids wins and Data.Id is ignored.
+                                // given, a non-empty Ids wins and Data.Id is ignored.
                                 string[] ids = rowid.Split(',');
                                 delIds.AddRange(ids);
                             }

@@ -171,10 +171,10 @@ public partial class SystemController : BaseController
                             if (param != null || !string.IsNullOrEmpty(model.Ids))
                             {
                                 var delIds = new List<string>();
-                                // A non-null Ids string takes precedence over Data.Id. It is split
+                                // A non-empty Ids string takes precedence over Data.Id. It is split
                                 // on commas without trimming, so "a, b" yields "a" and " b", and
                                 // the second will not match an Id with no space.
-                                if (model.Ids != null)
+                                if (!string.IsNullOrEmpty(model.Ids))
                                 {
                                     var ids = model.Ids.Split(',');
                                     delIds.AddRange(ids);
@@ -457,7 +457,7 @@ public partial class SystemController : BaseController
                             if (param != null || !string.IsNullOrEmpty(model.Ids))
                             {
                                 var delIds = new List<string>();
-                                if (model.Ids != null)
+                                if (!string.IsNullOrEmpty(model.Ids))
                                 {
                                     var ids = model.Ids.Split(',');
                                     delIds.AddRange(ids);

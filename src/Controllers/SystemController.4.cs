@@ -132,9 +132,9 @@ public partial class SystemController : BaseController
                     case "del" when param != null || !string.IsNullOrEmpty(rowid):
                     {
                         var delIds = new List<string>();
-                        // A non-null Ids string wins over Data.Id. "a,b" yields two ids; an empty
+                        // A non-empty Ids string wins over Data.Id. "a,b" yields two ids; an empty
                         // entry simply matches nothing.
-                        if (rowid != null)
+                        if (!string.IsNullOrEmpty(rowid))
                         {
                             var ids = rowid.Split(',');
                             delIds.AddRange(ids);

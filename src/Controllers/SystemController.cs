@@ -124,7 +124,7 @@ public partial class SystemController : BaseController
                         if (param != null || !string.IsNullOrEmpty(rowid))
                         {
                             var delIds = new List<string>();
-                            if (rowid != null)
+                            if (!string.IsNullOrEmpty(rowid))
                             {
                                 // Ids is a comma-separated list and the pieces are used exactly as
                                 // split. For example "a,,b" yields "a", "" and "b", and an empty
