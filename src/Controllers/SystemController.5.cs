@@ -78,9 +78,12 @@ public partial class SystemController : BaseController
         {
             return;
         }
-        var oldPermission = await _db.SystemGroupPermissions.FirstAsync(f => f.LeftMenuId == menu.Id && f.SystemGroupId == groupId);
+        var oldPermission = await _db.SystemGroupPermissions.FirstOrDefaultAsync(f => f.LeftMenuId == menu.Id && f.SystemGroupId == groupId);
 
-        _db.Remove(oldPermission);
+        if (oldPermission != null)
+        {
+            _db.Remove(oldPermission);
+        }
         await _db.SaveChangesAsync();
         if (!string.IsNullOrEmpty(menu.ParentMenuId))
         {
@@ -180,7 +183,10 @@ public partial class SystemController : BaseController
         if (!hasAssigned)
         {
             var row = await _db.SystemGroupPermissions.FirstOrDefaultAsync(f => f.LeftMenuId == menuId && f.SystemGroupId == groupId);
-            _db.Remove(row);
+            if (row != null)
+            {
+                _db.Remove(row);
+            }
             await _db.SaveChangesAsync();
             await ClearGroupParentOpAssigned(menuId, parentMenuId, groupId);
         }
@@ -245,7 +251,10 @@ public partial class SystemController : BaseController
         if (!hasAssigned)//如果之前已经分配过了
         {
             var oldPermission = await _db.UserOpPermissions.FirstOrDefaultAsync(f => f.LeftMenuId == menuId && f.UserId == userId);
-            _db.Remove(oldPermission);
+            if (oldPermission != null)
+            {
+                _db.Remove(oldPermission);
+            }
             await _db.SaveChangesAsync();
             await ClearParentAssigned(menuId, parentMenuId, userId);
         }
