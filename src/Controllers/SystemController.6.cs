@@ -49,7 +49,7 @@ namespace Evrerel.Api.Controllers
                 {
                     var catalogId = _preference.SystemCatalogId;
                     var addOp = new List<SystemGroupPermission>();
-                    foreach (var id in menuIds)
+                    foreach (var id in menuIds.Distinct())
                     {
                         // Menus the group already holds are skipped, so repeating a request adds
                         // no duplicate rows.
@@ -59,7 +59,7 @@ namespace Evrerel.Api.Controllers
                         }
                         // The created row is added to the context but not saved until the loop
                         // ends, so the Any check above queries only the database; an id repeated
-                        // in the same request is not caught here.
+                        // in the same request is taken once by Distinct.
                         var (menu, addItem) = CreatePermission(id);
                         if (menu.IsLeaf)
                         {
@@ -146,7 +146,7 @@ namespace Evrerel.Api.Controllers
                 {
                     var catalogId = _preference.SystemCatalogId;
                     var addOp = new List<UserOpPermission>();
-                    foreach (var id in menuIds)
+                    foreach (var id in menuIds.Distinct())
                     {
                         // Same per-user rule as for groups: existing grants are skipped, and
                         // unsaved rows from this loop are not seen by the check.
