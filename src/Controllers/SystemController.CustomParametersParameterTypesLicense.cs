@@ -395,17 +395,17 @@ public partial class SystemController : BaseController
 
                             if (!string.IsNullOrEmpty(param.Id))
                             {
-                                var saveParameter = _db.SystemParameterTypes.FirstOrDefault(f => f.Id == param.Id);
-                                if (saveParameter != null)
+                                var saveParameterType = _db.SystemParameterTypes.FirstOrDefault(f => f.Id == param.Id);
+                                if (saveParameterType != null)
                                 {
-                                    param.CreateTime = saveParameter.CreateTime;
-                                    param.CreateUser = saveParameter.CreateUser;
+                                    param.CreateTime = saveParameterType.CreateTime;
+                                    param.CreateUser = saveParameterType.CreateUser;
 
                                     param.UpdateTime = DateTimeOffset.Now;
                                     param.UpdateUser = User.GetUserId();
 
-                                    model.CheckRowVersion(saveParameter);
-                                    _db.Entry(saveParameter).CurrentValues.SetValues(param);
+                                    model.CheckRowVersion(saveParameterType);
+                                    _db.Entry(saveParameterType).CurrentValues.SetValues(param);
                                     await _db.SaveChangesAsync();
                                     return Json(ApiResult.Ok(null));
                                 }
@@ -483,8 +483,8 @@ public partial class SystemController : BaseController
                                                 // ParameterType text rather than by Id, blocks
                                                 // deletion of the whole batch: the exception rolls
                                                 // back every removal already queued.
-                                                var uhs = _db.SystemParameters.Where(f => f.ParameterType == delObj.ParameterType);
-                                                if (uhs.Count() > 0)
+                                                var parametersOfType = _db.SystemParameters.Where(f => f.ParameterType == delObj.ParameterType);
+                                                if (parametersOfType.Count() > 0)
                                                 {
                                                     // The translated message becomes the error text
                                                     // returned to the client through GetBaseException.

@@ -26,10 +26,10 @@ namespace Evrerel.Api.Controllers
         [HttpPost]
         public async Task<IActionResult> AddUserMenu(RequestModel model)
         {
-            var groupId = model.ExtensionData.TryGetValue("groupId", out var extensionData1) ? extensionData1.ToString() : null;
+            var groupId = model.ExtensionData.TryGetValue("groupId", out var groupIdValue) ? groupIdValue.ToString() : null;
             // A missing key leaves menuIds null; a JSON null value also deserializes to null, so
             // both are rejected by the empty check below.
-            var menuIds = model.ExtensionData.TryGetValue("menuIds", out var extensionData2) ? JsonSerializer.Deserialize<string[]>(extensionData2, (System.Text.Json.JsonSerializerOptions)null) : null;
+            var menuIds = model.ExtensionData.TryGetValue("menuIds", out var menuIdsValue) ? JsonSerializer.Deserialize<string[]>(menuIdsValue, (System.Text.Json.JsonSerializerOptions)null) : null;
             (LeftMenu menu, SystemGroupPermission perm) CreatePermission(string id) => CreateUserGroupPermission((menuId) => new SystemGroupPermission() { LeftMenuId = menuId, SystemGroupId = groupId ?? "" }, id);
             if (string.IsNullOrWhiteSpace(groupId))
             {
@@ -80,13 +80,13 @@ namespace Evrerel.Api.Controllers
                         var groupMenus = _db.SystemGroupPermissions.Where(f => f.SystemGroupId == groupId).Select(s => s.LeftMenuId).ToList();
                         // Only parents the group does not yet hold are added. For example, parents
                         // A and B with A already granted leaves only B to add.
-                        var removeItems = parents.Where(f => !groupMenus.Any(w => w == f.Id)).ToList();
-                        if (removeItems.Count > 0)
+                        var missingParents = parents.Where(f => !groupMenus.Any(w => w == f.Id)).ToList();
+                        if (missingParents.Count > 0)
                         {
-                            foreach (var item in removeItems)
+                            foreach (var item in missingParents)
                             {
-                                var items = CreatePermission(item.Id);
-                                _db.SystemGroupPermissions.Add(items.perm);
+                                var parentGrant = CreatePermission(item.Id);
+                                _db.SystemGroupPermissions.Add(parentGrant.perm);
                                 // Saving inside the loop writes each parent row before the next
                                 // one is created, all still within the open transaction.
                                 await _db.SaveChangesAsync();
@@ -124,8 +124,8 @@ namespace Evrerel.Api.Controllers
         public async Task<IActionResult> AddUserUserPermission(RequestModel model)
         {
 
-            var userId = model.ExtensionData.TryGetValue("userId", out var extensionData1) ? extensionData1.ToString() : null;
-            var menuIds = model.ExtensionData.TryGetValue("menuIds", out var extensionData2) ? JsonSerializer.Deserialize<string[]>(extensionData2, (System.Text.Json.JsonSerializerOptions)null) : null;
+            var userId = model.ExtensionData.TryGetValue("userId", out var userIdValue) ? userIdValue.ToString() : null;
+            var menuIds = model.ExtensionData.TryGetValue("menuIds", out var menuIdsValue) ? JsonSerializer.Deserialize<string[]>(menuIdsValue, (System.Text.Json.JsonSerializerOptions)null) : null;
             (LeftMenu menu, UserOpPermission perm) CreatePermission(string id) => CreateUserOpPermission((menuId) => new UserOpPermission() { LeftMenuId = menuId, UserId = userId }, id);
 
             if (string.IsNullOrWhiteSpace(userId))
@@ -170,14 +170,14 @@ namespace Evrerel.Api.Controllers
                     {
                         // Read after the save above so rows just inserted for this user are
                         // treated as present.
-                        var groupMenus = _db.UserOpPermissions.Where(f => f.UserId == userId).Select(s => s.LeftMenuId).ToList();
-                        var removeItems = parents.Where(f => !groupMenus.Any(w => w == f.Id)).ToList();
-                        if (removeItems.Count > 0)
+                        var userMenus = _db.UserOpPermissions.Where(f => f.UserId == userId).Select(s => s.LeftMenuId).ToList();
+                        var missingParents = parents.Where(f => !userMenus.Any(w => w == f.Id)).ToList();
+                        if (missingParents.Count > 0)
                         {
-                            foreach (var item in removeItems)
+                            foreach (var item in missingParents)
                             {
-                                var items = CreatePermission(item.Id);
-                                _db.UserOpPermissions.Add(items.perm);
+                                var parentGrant = CreatePermission(item.Id);
+                                _db.UserOpPermissions.Add(parentGrant.perm);
                                 // Each missing parent is saved as soon as it is created, inside
                                 // the same transaction.
                                 await _db.SaveChangesAsync();

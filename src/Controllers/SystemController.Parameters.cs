@@ -58,11 +58,11 @@ public partial class SystemController : BaseController
         }
 
         //动态添加排序功能
-        string s1 = string.IsNullOrWhiteSpace(sort) ? "ParameterType,OrderNumber" : sort;
+        string sortString = string.IsNullOrWhiteSpace(sort) ? "ParameterType,OrderNumber" : sort;
 #pragma warning disable CA1305 // 指定 IFormatProvider
         // With no sort given, rows are grouped by type and then ordered by OrderNumber within each
         // type.
-        result = result.OrderBy(s1);
+        result = result.OrderBy(sortString);
 #pragma warning restore CA1305 // 指定 IFormatProvider
         return result;
     }
@@ -136,23 +136,23 @@ public partial class SystemController : BaseController
                             var catalogId = _preference.SystemCatalogId;
                             // The lookup is limited to the current catalog, so an Id from another
                             // catalog is reported as not found rather than overwritten.
-                            var finded = _db.SystemParameters.FirstOrDefault(f => f.Id == param.Id && f.SystemCatalogId == catalogId);
-                            if (finded != null)
+                            var original = _db.SystemParameters.FirstOrDefault(f => f.Id == param.Id && f.SystemCatalogId == catalogId);
+                            if (original != null)
                             {
                                 //参数修改时,SystemCatalogId不能改变
-                                param.SystemCatalogId = finded.SystemCatalogId;
-                                param.CreateTime = finded.CreateTime;
-                                param.CreateUser = finded.CreateUser;
+                                param.SystemCatalogId = original.SystemCatalogId;
+                                param.CreateTime = original.CreateTime;
+                                param.CreateUser = original.CreateUser;
                                 param.UpdateTime = DateTimeOffset.Now;
                                 param.UpdateUser = User.GetUserId();
                                 // Runs before SetValues so that the stored RowVersion is compared
                                 // with the one the client sent, not with values that were just
                                 // copied in.
-                                model.CheckRowVersion(finded);
+                                model.CheckRowVersion(original);
                                 // SetValues copies every property from the posted entity onto the
                                 // tracked row, so fields not restored above take whatever the
                                 // client sent.
-                                _db.Entry(finded).CurrentValues.SetValues(param);
+                                _db.Entry(original).CurrentValues.SetValues(param);
                                 await _db.SaveChangesAsync();
                                 return Json(ApiResult.Ok());
                             }

@@ -34,8 +34,8 @@ public partial class SystemController : BaseController
         {
             return;
         }
-        var m = _db.UserOpPermissions.Any(a => a.UserId == userId && a.LeftMenuId != menuId && _db.Menus.Any(f => a.LeftMenuId == f.Id && f.ParentMenuId == parentMenuId));
-        if (m)
+        var hasGrantedSibling = _db.UserOpPermissions.Any(a => a.UserId == userId && a.LeftMenuId != menuId && _db.Menus.Any(f => a.LeftMenuId == f.Id && f.ParentMenuId == parentMenuId));
+        if (hasGrantedSibling)
         {
             return;
         }
@@ -66,10 +66,10 @@ public partial class SystemController : BaseController
     /// <returns></returns>
     async Task ClearRoleParentAssigned(string menuId, string parentMenuId, string groupId)
     {
-        var m =
+        var hasGrantedSibling =
     _db.SystemGroupPermissions.Any(a => a.SystemGroupId == groupId && a.LeftMenuId != menuId &&
             _db.Menus.Any(f => a.LeftMenuId == f.Id && f.ParentMenuId == parentMenuId));
-        if (m)
+        if (hasGrantedSibling)
         {
             return;
         }
@@ -109,12 +109,12 @@ public partial class SystemController : BaseController
         {
             return;
         }
-        var m = _db.SystemGroupPermissions
+        var hasGrantedSibling = _db.SystemGroupPermissions
             .Any(a => a.SystemGroupId == groupId
             && a.LeftMenuId != menuId
             && _db.Menus.Any(f => a.LeftMenuId == f.Id
             && f.ParentMenuId == parentMenuId));
-        if (m)
+        if (hasGrantedSibling)
         {
             return;
         }
@@ -170,16 +170,16 @@ public partial class SystemController : BaseController
     /// <summary>
     /// 修改角色分组关系
     /// </summary>
-    /// <param name="m"></param>
+    /// <param name="model"></param>
     /// <returns></returns>
     [HttpPost]
-    public async Task<IActionResult> AssignGroupToMenu([FromBody] SystemGroupPermissionDto m)
+    public async Task<IActionResult> AssignGroupToMenu([FromBody] SystemGroupPermissionDto model)
     {
         var result = new OperationResult();
-        var menuId = m.MenuId;
-        var groupId = m.GroupId;
-        var hasAssigned = m.IsAssigned;
-        var parentMenuId = m.MenuParentId;
+        var menuId = model.MenuId;
+        var groupId = model.GroupId;
+        var hasAssigned = model.IsAssigned;
+        var parentMenuId = model.MenuParentId;
         if (!hasAssigned)
         {
             var row = await _db.SystemGroupPermissions.FirstOrDefaultAsync(f => f.LeftMenuId == menuId && f.SystemGroupId == groupId);
@@ -236,17 +236,17 @@ public partial class SystemController : BaseController
     /// <summary>
     /// 分配模块权限
     /// </summary>
-    /// <param name="m"></param>
+    /// <param name="model"></param>
     /// <returns></returns>
     [HttpPost]
-    public async Task<IActionResult> AssignUserToMenu([FromBody] UserOpPermissionDto m)
+    public async Task<IActionResult> AssignUserToMenu([FromBody] UserOpPermissionDto model)
     {
         var result = new OperationResult();
         //请求参数
-        var menuId = m.MenuId;
-        var userId = m.UserId;
-        var hasAssigned = m.IsAssigned;
-        var parentMenuId = m.MenuParentId;
+        var menuId = model.MenuId;
+        var userId = model.UserId;
+        var hasAssigned = model.IsAssigned;
+        var parentMenuId = model.MenuParentId;
         //如果是Json字符串格式进行传递的
         if (!hasAssigned)//如果之前已经分配过了
         {
@@ -260,10 +260,10 @@ public partial class SystemController : BaseController
         }
         else
         {
-            var oldR = await _db.UserOpPermissions.FirstOrDefaultAsync(f => f.LeftMenuId == menuId && f.UserId == userId);
-            if (oldR != null)
+            var oldRow = await _db.UserOpPermissions.FirstOrDefaultAsync(f => f.LeftMenuId == menuId && f.UserId == userId);
+            if (oldRow != null)
             {
-                _db.Remove(oldR);
+                _db.Remove(oldRow);
             }
             var role = new UserOpPermission()
             {
@@ -369,10 +369,10 @@ public partial class SystemController : BaseController
         var models = JsonSerializer.Deserialize<ModelTransfer<int, string, int>[]>(JsonSerializer.Serialize(listEntity));
         var target = models.ToList();
         var lastResult = target.Select(o => o.Key).ToList();
-        var q = _db.LeftMenus.Select(o => new { o.Id, Title = o.MenuName }).ToList();
-        var q2 = _db.gridButtons.Select(o => new { Id = o.Id, Title = o.ButtonName }).ToList();
-        var q3 = q.Concat(q2);
-        lastResult.AddRange(q3.Select(o => o.Title));
+        var menus = _db.LeftMenus.Select(o => new { o.Id, Title = o.MenuName }).ToList();
+        var buttons = _db.gridButtons.Select(o => new { Id = o.Id, Title = o.ButtonName }).ToList();
+        var menusAndButtons = menus.Concat(buttons);
+        lastResult.AddRange(menusAndButtons.Select(o => o.Title));
         var data = new { all = lastResult.Select(o => Tt[o]), dbData = target, needTranslate = true };
         return Json(data);
     }

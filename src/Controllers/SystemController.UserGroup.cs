@@ -117,8 +117,8 @@ public partial class SystemController : BaseController
 
         if (!string.IsNullOrWhiteSpace(filters))
         {
-            var query1 = JsonSerializer.Deserialize<VxeFilter>(filters);
-            query = query.Where(query1);
+            var filter = JsonSerializer.Deserialize<VxeFilter>(filters);
+            query = query.Where(filter);
         }
 
         // Sort text goes into a dynamic OrderBy, so it is used only when every part passes

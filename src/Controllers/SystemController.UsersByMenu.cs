@@ -25,7 +25,7 @@ namespace Evrerel.Api.Controllers
             var sorts = model.Sorts;
             // If the request has no "menuId" key, menuId is null, so the next query compares
             // LeftMenuId against null.
-            var menuId = model.ExtensionData.TryGetValue("menuId", out var menu) ? menu.ToString() : null;
+            var menuId = model.ExtensionData.TryGetValue("menuId", out var menuIdValue) ? menuIdValue.ToString() : null;
 
             // 获取已分配该菜单的用户ID
             var menuUsers = await _db.UserOpPermissions

@@ -37,7 +37,7 @@ namespace Evrerel.Api.Models
         /// </summary>
         public SSOUser ToSSOUser()
         {
-            SSOUser sSOUser = new SSOUser()
+            SSOUser ssoUser = new SSOUser()
             {
                 Id = this.Id,
                 UserName = this.Username,
@@ -50,32 +50,32 @@ namespace Evrerel.Api.Models
             if (Attributes?.TryGetValue("fullName", out var fullNameValues) == true)
             {
                 // An empty list under the key throws here.
-                sSOUser.DisplayName = fullNameValues[0];
+                ssoUser.DisplayName = fullNameValues[0];
             }
             else
             {
                 // Fallback is last name then first name with no space, e.g. "Li" + "Wei" gives
                 // "LiWei"; two null names give an empty string.
-                sSOUser.DisplayName = sSOUser.LastName + sSOUser.FirstName;   
+                ssoUser.DisplayName = ssoUser.LastName + ssoUser.FirstName;   
             }
             if (Attributes?.TryGetValue("locale", out var localeValues) == true)
             {
-                sSOUser.DefaultLanguage = localeValues[0];
+                ssoUser.DefaultLanguage = localeValues[0];
             }
             else
             {
                 // Users with no locale attribute get "zh-CN".
-                sSOUser.DefaultLanguage = "zh-CN";
+                ssoUser.DefaultLanguage = "zh-CN";
             }
             if (Attributes?.TryGetValue("mobile", out var mobileValues) == true)
             {
-                sSOUser.PhoneNumber = mobileValues[0];
+                ssoUser.PhoneNumber = mobileValues[0];
             }
             // Every mapped user gets level 0 and a local account type, whatever Keycloak holds.
-            sSOUser.ManageLevel = 0; // 默认管理等级
-            sSOUser.AccountType = Evrerel.AccountType.localuser;
+            ssoUser.ManageLevel = 0; // 默认管理等级
+            ssoUser.AccountType = Evrerel.AccountType.localuser;
             
-            return sSOUser;
+            return ssoUser;
         }
     } 
 }

@@ -10,12 +10,12 @@ namespace Evrerel.Api.Services
     /// </summary>
     public class KeycloakUserService : ISsoUserService
     {
-        private readonly IServiceProvider si;
+        private readonly IServiceProvider _serviceProvider;
 
         private readonly SsoSetting _settings;
-        public KeycloakUserService(IServiceProvider _serviceProvider,IOptions<SsoSetting> settings)
+        public KeycloakUserService(IServiceProvider serviceProvider,IOptions<SsoSetting> settings)
         {
-            si = _serviceProvider;
+            _serviceProvider = serviceProvider;
             _settings = settings.Value;
         }
 
@@ -27,7 +27,7 @@ namespace Evrerel.Api.Services
         /// <returns></returns>
         public async Task<List<SSOUser>> GetAllUsersAsync(string accessToken)
         {
-            var httpClient = si.GetRequiredService<IHttpClientFactory>().CreateClient("sso");
+            var httpClient = _serviceProvider.GetRequiredService<IHttpClientFactory>().CreateClient("sso");
             // The token goes into the header exactly as given, so the caller must include any
             // scheme prefix such as "Bearer ".
             httpClient.DefaultRequestHeaders.Add("Authorization", accessToken);

@@ -8,11 +8,11 @@ namespace Evrerel.Api.Services
     /// <summary>
     /// 原有SSO用户服务
     /// </summary>
-    /// <param name="_serviceProvider"></param>
+    /// <param name="serviceProvider"></param>
     /// <param name="settings"></param>
-    public class SsoUserService(IServiceProvider _serviceProvider, IOptions<SsoSetting> settings) : ISsoUserService
+    public class SsoUserService(IServiceProvider serviceProvider, IOptions<SsoSetting> settings) : ISsoUserService
     {
-        private readonly IServiceProvider si = _serviceProvider;
+        private readonly IServiceProvider _serviceProvider = serviceProvider;
 
         private readonly SsoSetting _settings = settings.Value;
 
@@ -24,7 +24,7 @@ namespace Evrerel.Api.Services
         /// <returns></returns>
         public async Task<List<SSOUser>> GetAllUsersAsync(string accessToken)
         {
-            var httpClient = si.GetRequiredService<IHttpClientFactory>().CreateClient("sso");
+            var httpClient = _serviceProvider.GetRequiredService<IHttpClientFactory>().CreateClient("sso");
             httpClient.DefaultRequestHeaders.Add("Authorization", accessToken);
             // The user list is fetched with a POST that has no body.
             var response = await httpClient.PostAsync(_settings.UserInfoUrl, null);

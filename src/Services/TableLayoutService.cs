@@ -13,10 +13,10 @@ namespace Evrerel.Api.Services
     /// <summary>
     /// Writes a data dictionary of every mapped table to TableLayouts and TableLayoutDetails.
     /// </summary>
-    public class TableLayoutService(ISystemDbStore _db, ITranslationService t) : ITableLayoutService
+    public class TableLayoutService(ISystemDbStore systemDb, ITranslationService translationService) : ITableLayoutService
     {
-        private readonly ISystemDbStore db = _db;
-        private readonly ITranslationService translation= t;
+        private readonly ISystemDbStore db = systemDb;
+        private readonly ITranslationService translation= translationService;
 
         /// <summary>
         /// Saves once per table, so a failure part way leaves earlier tables already written.
@@ -91,8 +91,8 @@ namespace Evrerel.Api.Services
             {
                 string tableName;
                 // Entities mapped to views are skipped even if they also map to a table.
-                var schema = entityType.GetViewName();
-                if (schema != null)
+                var viewName = entityType.GetViewName();
+                if (viewName != null)
                 {
                     continue; // Skip views
                 }
