@@ -289,7 +289,7 @@ public partial class SystemController : BaseController
         {
             // Filters arrive as a JSON string and are applied through the VxeFilter Where
             // extension.
-            var vxeFilter = JsonSerializer.Deserialize<VxeFilter>(filters, (JsonSerializerOptions?)null);
+            var vxeFilter = JsonSerializer.Deserialize<VxeFilter>(filters);
             data = data.Where(vxeFilter);
         }
         // With no sort given, results are ordered by Catalog and then by ParameterType.

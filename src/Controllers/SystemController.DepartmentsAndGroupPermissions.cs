@@ -136,7 +136,6 @@ namespace Evrerel.Api.Controllers
         {
             var param = model.Data;
             var operation = model.Operation;
-            var operationIds = model.Ids;
             try
             {
                 if (operation != "del" && param == null)
@@ -205,7 +204,6 @@ namespace Evrerel.Api.Controllers
         {
             var param = model.Data;
             var operation = model.Operation;
-            var operationIds = model.Ids;
             try
             {
                 if (operation != "del" && param == null)

@@ -33,7 +33,6 @@ public partial class SystemController : BaseController
         {
             var data = model.Data;
             var operation = model.Operation;
-            var ids = model.Ids;
             // A delete needs no Data payload, so "del" is let through even when data is null.
             if (operation == "del" || data != null)
             {

@@ -29,7 +29,7 @@ namespace Evrerel.Api.Controllers
             var groupId = model.ExtensionData.TryGetValue("groupId", out var groupIdValue) ? groupIdValue.ToString() : null;
             // A missing key leaves menuIds null; a JSON null value also deserializes to null, so
             // both are rejected by the empty check below.
-            var menuIds = model.ExtensionData.TryGetValue("menuIds", out var menuIdsValue) ? JsonSerializer.Deserialize<string[]>(menuIdsValue, (System.Text.Json.JsonSerializerOptions)null) : null;
+            var menuIds = model.ExtensionData.TryGetValue("menuIds", out var menuIdsValue) ? JsonSerializer.Deserialize<string[]>(menuIdsValue) : null;
             (LeftMenu menu, SystemGroupPermission perm) CreatePermission(string id) => CreateUserGroupPermission((menuId) => new SystemGroupPermission() { LeftMenuId = menuId, SystemGroupId = groupId ?? "" }, id);
             if (string.IsNullOrWhiteSpace(groupId))
             {
@@ -47,8 +47,6 @@ namespace Evrerel.Api.Controllers
                 using var trans = _db.Database.BeginTransaction();
                 try
                 {
-                    var catalogId = _preference.SystemCatalogId;
-                    var addOp = new List<SystemGroupPermission>();
                     foreach (var id in menuIds.Distinct())
                     {
                         // Menus the group already holds are skipped, so repeating a request adds
@@ -66,7 +64,6 @@ namespace Evrerel.Api.Controllers
                             addMenuIds.Add(id);
                         }
                         _db.SystemGroupPermissions.Add(addItem);
-                        addOp.Add(addItem);
                     }
                     await _db.SaveChangesAsync();
                     // Parents are looked up only for leaf menus added in this request; menus that
@@ -125,7 +122,7 @@ namespace Evrerel.Api.Controllers
         {
 
             var userId = model.ExtensionData.TryGetValue("userId", out var userIdValue) ? userIdValue.ToString() : null;
-            var menuIds = model.ExtensionData.TryGetValue("menuIds", out var menuIdsValue) ? JsonSerializer.Deserialize<string[]>(menuIdsValue, (System.Text.Json.JsonSerializerOptions)null) : null;
+            var menuIds = model.ExtensionData.TryGetValue("menuIds", out var menuIdsValue) ? JsonSerializer.Deserialize<string[]>(menuIdsValue) : null;
             (LeftMenu menu, UserOpPermission perm) CreatePermission(string id) => CreateUserOpPermission((menuId) => new UserOpPermission() { LeftMenuId = menuId, UserId = userId }, id);
 
             if (string.IsNullOrWhiteSpace(userId))
@@ -144,8 +141,6 @@ namespace Evrerel.Api.Controllers
                 using var trans = _db.Database.BeginTransaction();
                 try
                 {
-                    var catalogId = _preference.SystemCatalogId;
-                    var addOp = new List<UserOpPermission>();
                     foreach (var id in menuIds.Distinct())
                     {
                         // Same per-user rule as for groups: existing grants are skipped, and
@@ -160,7 +155,6 @@ namespace Evrerel.Api.Controllers
                             addMenuIds.Add(id);
                         }
                         _db.UserOpPermissions.Add(addItem);
-                        addOp.Add(addItem);
 
                     }
                     await _db.SaveChangesAsync();

@@ -17,15 +17,13 @@ namespace Evrerel.Api.Controllers
             {
                 var data = model.Data;
                 var operation = model.Operation;
-                var ids = model.Ids;
 
                 // A non-"del" operation needs a payload, while "del" proceeds even without one
                 // because it works from the id list alone. A non-"del" call without data skips the
                 // switch and still returns Ok.
                 if (operation != "del" && data != null || operation == "del")
                 {
-                    string op = operation;
-                    switch (op)
+                    switch (operation)
                     {
                         case "del":
                             if (Permission.CanDelete)
@@ -39,7 +37,6 @@ namespace Evrerel.Api.Controllers
                                         using var trans = _db.Database.BeginTransaction();
                                         try
                                         {
-                                            var userList = new List<string>();
                                             foreach (var id in idArr)
                                             {
                                                 // Ids with no matching row are skipped silently, so
@@ -48,7 +45,6 @@ namespace Evrerel.Api.Controllers
                                                 var obj = _db.SystemGroupUsers.FirstOrDefault(f => f.Id == id);
                                                 if (obj != null)
                                                 {
-                                                    userList.Add(obj.SystemUserId);
                                                     // The acting user is set on the entity before it is
                                                     // marked for removal, so the value is on the tracked
                                                     // entity when it is saved.
@@ -108,15 +104,13 @@ namespace Evrerel.Api.Controllers
             {
                 var data = model.Data;
                 var operation = model.Operation;
-                var ids = model.Ids;
 
                 // A non-"del" operation needs a payload, while "del" works from ids only. This
                 // guarantees data is non-null when the "add" case reads MenuId and GroupIds; a
                 // missing payload skips the switch and returns Ok.
                 if (operation != "del" && data != null || operation == "del")
                 {
-                    string op = operation;
-                    switch (op)
+                    switch (operation)
                     {
                         case "add":
                             {
@@ -236,15 +230,13 @@ namespace Evrerel.Api.Controllers
             {
                 var data = model.Data;
                 var operation = model.Operation;
-                var ids = model.Ids;
 
                 // This condition holds exactly when the operation is "del", so only deletions
                 // reach the switch and the "add" case below is never entered; every other
                 // operation gets the generic error at the else branch.
                 if (operation == "del" && data == null || operation == "del")
                 {
-                    string op = operation;
-                    switch (op)
+                    switch (operation)
                     {
                         case "add":
                             break;

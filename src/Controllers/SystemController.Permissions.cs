@@ -157,14 +157,12 @@ public partial class SystemController : BaseController
                         MenuName = d.MenuName,
                         MenuParentId = d.ParentMenuId,
                     };
-        var q2 = query.ToList();
-        var menus = q2.OrderBy(d => d.Id).ToList();
+        var menus = query.ToList().OrderBy(d => d.Id).ToList();
         #region grow tree
         //格式化
         var target = TreeHelper<MenuViewModel>.Format(menus).ToList();
-        var gg = target.OrderBy(o => o.PageIndex).ToList();
         #endregion grow tree
-        return gg;
+        return target.OrderBy(o => o.PageIndex).ToList();
     }
 
     /// <summary>
@@ -367,13 +365,12 @@ public partial class SystemController : BaseController
         var records = _db.PermissionTypes.ToList();
         var listEntity = records.Select(t => new { key = t.LanguageKey, value = ((int)t.PermissionTypeId) });
         var models = JsonSerializer.Deserialize<ModelTransfer<int, string, int>[]>(JsonSerializer.Serialize(listEntity));
-        var target = models.ToList();
-        var lastResult = target.Select(o => o.Key).ToList();
+        var lastResult = models.Select(o => o.Key).ToList();
         var menus = _db.LeftMenus.Select(o => new { o.Id, Title = o.MenuName }).ToList();
         var buttons = _db.gridButtons.Select(o => new { Id = o.Id, Title = o.ButtonName }).ToList();
         var menusAndButtons = menus.Concat(buttons);
         lastResult.AddRange(menusAndButtons.Select(o => o.Title));
-        var data = new { all = lastResult.Select(o => Tt[o]), dbData = target, needTranslate = true };
+        var data = new { all = lastResult.Select(o => Tt[o]), dbData = models, needTranslate = true };
         return Json(data);
     }
 }

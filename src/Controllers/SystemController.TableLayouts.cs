@@ -19,10 +19,6 @@ public partial class SystemController : BaseController
     {
         string filters = model.Filters;
         string sort = model.Sorts;
-        var systemId = _preference.SystemCatalogId;
-        var userId = User.GetUserId();
-        string lang = _preference.Language;
-
         // Projects each layout with its columns already sorted by ColOrder, so filters and sort
         // strings from the grid must use these projected member names (Id, TableName, Memo and so
         // on).

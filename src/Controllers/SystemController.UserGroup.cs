@@ -18,15 +18,12 @@ public partial class SystemController : BaseController
         {
             var req = model.Data;
             var operation = model.Operation;
-            var ids = model.Ids;
             // A request with no Data still reaches the command check when the operation is "del".
             // Any other command, including a null one with Data present, gets
             // NotSupportedOperation.
             if ((operation != null && operation == "del") || req != null)
             {
-                var cmd = operation;
-
-                if (cmd == "del")
+                if (operation == "del")
                 {
                     if (!Permission.CanDelete)
                     {

@@ -179,7 +179,6 @@ namespace Evrerel.Api.Controllers
             {
                 var param = model.Data;
                 var operation = model.Operation;
-                var ids = model.Ids;
 
                 if (operation != "del" && param != null)
                 {
@@ -208,15 +207,11 @@ namespace Evrerel.Api.Controllers
                             using var tran = _db.Database.BeginTransaction();
                             try
                             {
-                                List<string> userIds = new List<string>();
                                 foreach (var id in idList)
                                 {
                                     var obj = _db.SystemGroupUsers.FirstOrDefault(f => f.Id == id);
                                     if (obj != null)
                                     {
-                                        // The affected user ids are gathered but not read anywhere
-                                        // else in this method.
-                                        userIds.Add(obj.SystemUserId);
                                         _db.SystemGroupUsers.Remove(obj);
                                     }
                                 }
@@ -294,7 +289,6 @@ namespace Evrerel.Api.Controllers
             {
                 var param = model.Data;
                 var operation = model.Operation;
-                var ids = model.Ids;
 
                 if (operation != "del" && param != null)
                 {

@@ -32,8 +32,6 @@ public partial class SystemController : BaseController
         var departmentId = model.ExtensionData.TryGetValue("departmentId", out var departmentIdValue) ? departmentIdValue.ToString() : null;
 
 
-        var language = _preference.Language;
-
         // User IDs are loaded first and sent back as an IN list. A missing departmentId compares
         // against null, so the exclusion list is usually empty and every enabled user is offered.
         var deptUsers = await _db.DepartmentUsers
@@ -97,8 +95,6 @@ public partial class SystemController : BaseController
         // 组ID
         var groupId = model.ExtensionData.TryGetValue("groupId", out var groupIdValue) ? groupIdValue.ToString() : null;
 
-
-        var language = _preference.Language;
 
         // Same flow as the department list, keyed on SystemGroupId.
         var groupUsers = await _db.SystemGroupUsers

@@ -205,7 +205,7 @@ namespace Evrerel.Api.Models
                 Component = menu.Component,
                 IsAffix = menu.IsAffix,
                 Memo = menu.Memo,
-                ExtendedProps=(MenuExtend)menu // 将扩展模型的属性赋值到新的菜单模型中
+                ExtendedProps=menu // 将扩展模型的属性赋值到新的菜单模型中
             };
             return newMenu;
         }

@@ -28,7 +28,6 @@ namespace Evrerel.Api.Services
             {
                 foreach(var item in tableLayout)
                 {
-                    List<TableLayoutDetail> tlds;
                     // Tables are matched by name only, whatever the catalog, so an existing row
                     // keeps its original SystemCatalogId.
                     var tl= db.TableLayouts.FirstOrDefault(f=>f.TableName== item.TableName);
@@ -56,7 +55,7 @@ namespace Evrerel.Api.Services
                             db.TableLayouts.Update(tl);
                         }
                     }
-                    tlds = new List<TableLayoutDetail>(); // 明细集合
+                    var tlds = new List<TableLayoutDetail>(); // 明细集合
                     foreach (var col in item.Columns)
                     {
                         var tld = new TableLayoutDetail()
@@ -74,7 +73,7 @@ namespace Evrerel.Api.Services
                         tlds.Add(tld);
                     }
                     db.TableLayoutDetails.AddRange(tlds);
-                    await db.SaveChangesAsync(default(CancellationToken));
+                    await db.SaveChangesAsync();
                 }
 
             }
@@ -83,20 +82,19 @@ namespace Evrerel.Api.Services
         {
             // The design-time model is used because the runtime model can drop metadata such as
             // comments.
-            var designTimeModel = (IDesignTimeModel)db.Database.GetService<IDesignTimeModel>();
+            var designTimeModel = db.Database.GetService<IDesignTimeModel>();
             var model = designTimeModel.Model;
             var tables = new List<TableInfo>();
 
             foreach (var entityType in model.GetEntityTypes())
             {
-                string tableName;
                 // Entities mapped to views are skipped even if they also map to a table.
                 var viewName = entityType.GetViewName();
                 if (viewName != null)
                 {
                     continue; // Skip views
                 }
-                tableName = entityType.GetTableName();
+                var tableName = entityType.GetTableName();
                 if (tableName == null)
                 {
                     continue; // Not mapped to a table
