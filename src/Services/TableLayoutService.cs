@@ -101,12 +101,12 @@ namespace Evrerel.Api.Services
                 }
                 var schemaName = entityType.GetSchema();
                 var tableId = StoreObjectIdentifier.Table(tableName, schemaName);
-                // Step 3: 分析所有唯一组（主键 + 所有 unique index）
+                // 分析所有唯一组（主键 + 所有 unique index）
                 var propertyToGroup = new Dictionary<IProperty, int>();
                 // Groups number from 1, so 0 is free to mean "no group" further down.
                 int groupCounter = 1;
 
-                // 3.1: 主键作为 Group 1（如果存在）
+                // 主键作为 Group 1（如果存在）
                 var primaryKey = entityType.FindPrimaryKey();
                 if (primaryKey != null)
                 {
@@ -117,7 +117,7 @@ namespace Evrerel.Api.Services
                     groupCounter++;
                 }
 
-                // 3.2: 其他 unique indexes
+                // 其他 unique indexes
                 foreach (var index in entityType.GetIndexes().Where(i => i.IsUnique))
                 {
                     // Assign only properties not yet in a group
