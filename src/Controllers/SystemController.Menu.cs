@@ -62,15 +62,15 @@ public partial class SystemController : BaseController
                                         {
                                             // An id with no matching permission row is skipped
                                             // silently rather than failing the whole batch.
-                                            var res = this._db.UserOpPermissions.FirstOrDefault(f => f.Id == id);
-                                            if (res is not null)
+                                            var delObj = this._db.UserOpPermissions.FirstOrDefault(f => f.Id == id);
+                                            if (delObj is not null)
                                             {
                                                 // Menu and user ids are copied before removal
                                                 // because the entity is deleted and saved on the
                                                 // next lines.
-                                                var menuId = res.LeftMenuId;
-                                                var userId = res.UserId;
-                                                this._db.Remove(res);
+                                                var menuId = delObj.LeftMenuId;
+                                                var userId = delObj.UserId;
+                                                this._db.Remove(delObj);
                                                 // Saving per row inside the open transaction lets
                                                 // ClearParentAssigned see the removal while the rollback still
                                                 // covers every row.
